@@ -42,7 +42,7 @@ namespace BAUtil
 				DateTime dtTo = Util.DtFromPDS(sDtToPDS);
 				// Stretches the end date to almost the end of the day so an inclusive range covers
 				// the whole final day, e.g. 2004-03-05 becomes about 2004-03-05 23:59:59.99.
-				oDtTo = dtTo.Date.AddHours(23.99999999);
+				oDtTo = dtTo.Date.AddSeconds(86399.99);
 			}
 			else
 				oDtTo = DBNull.Value;
