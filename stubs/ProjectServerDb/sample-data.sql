@@ -1,0 +1,20 @@
+-- Sample data for the stand-in of Project Server's database: two resources (Bob lacks the permission
+-- to use the extension), two projects, and Alice's assignments: current, future, finished and one
+-- deleted from its project. Dates are relative to today.
+INSERT INTO MSP_WEB_ADMIN (WADMIN_LOOKAHEAD) VALUES (7);
+INSERT INTO MSP_WEB_RESOURCES (WRES_ID, RES_NAME, RES_GUID) VALUES (1, 'alice', '{6F1C2B0E-0D1A-4E55-9C1B-2A7A54C0A001}');
+INSERT INTO MSP_WEB_RESOURCES (WRES_ID, RES_NAME, RES_GUID) VALUES (2, 'bob', '{6F1C2B0E-0D1A-4E55-9C1B-2A7A54C0A002}');
+INSERT INTO MSP_WEB_SECURITY_GLOBAL_PERMISSIONS (RES_GUID, WSEC_PERMISSION_ID) VALUES ('{6F1C2B0E-0D1A-4E55-9C1B-2A7A54C0A001}', 201);
+INSERT INTO MSP_WEB_PROJECTS (WPROJ_ID, PROJ_ID, PROJ_NAME, WPROJ_MGR_NAME, WPROJ_ADMINPROJECT) VALUES (10, 100, 'Website', 'Carol', 0);
+INSERT INTO MSP_WEB_PROJECTS (WPROJ_ID, PROJ_ID, PROJ_NAME, WPROJ_MGR_NAME, WPROJ_ADMINPROJECT) VALUES (11, 101, 'Administrative', 'Dave', 1);
+INSERT INTO MSP_WEB_ASSIGNMENTS (WASSN_ID, WRES_ID, WPROJ_ID, TASK_UID, TASK_NAME, ASSN_START_DATE, ASSN_FINISH_DATE, ASSN_REM_WORK, ASSN_PCT_WORK_COMPLETE, WASSN_DELETED_IN_PROJ)
+	VALUES (1000, 1, 10, 1, 'Design pages', datetime('now', 'start of day', '-5 days'), datetime('now', 'start of day', '+5 days'), 40, 20, 0);
+INSERT INTO MSP_WEB_ASSIGNMENTS (WASSN_ID, WRES_ID, WPROJ_ID, TASK_UID, TASK_NAME, ASSN_START_DATE, ASSN_FINISH_DATE, ASSN_REM_WORK, ASSN_PCT_WORK_COMPLETE, WASSN_DELETED_IN_PROJ)
+	VALUES (1001, 1, 10, 2, 'Launch', datetime('now', 'start of day', '+30 days'), datetime('now', 'start of day', '+35 days'), 16, 0, 0);
+INSERT INTO MSP_WEB_ASSIGNMENTS (WASSN_ID, WRES_ID, WPROJ_ID, TASK_UID, TASK_NAME, ASSN_START_DATE, ASSN_FINISH_DATE, ASSN_REM_WORK, ASSN_PCT_WORK_COMPLETE, WASSN_DELETED_IN_PROJ)
+	VALUES (1002, 1, 10, 3, 'Requirements', datetime('now', 'start of day', '-20 days'), datetime('now', 'start of day', '-10 days'), 0, 100, 0);
+INSERT INTO MSP_WEB_ASSIGNMENTS (WASSN_ID, WRES_ID, WPROJ_ID, TASK_UID, TASK_NAME, ASSN_START_DATE, ASSN_FINISH_DATE, ASSN_REM_WORK, ASSN_PCT_WORK_COMPLETE, WASSN_DELETED_IN_PROJ)
+	VALUES (1003, 1, 11, 1, 'Vacation', datetime('now', 'start of day', '-1 days'), datetime('now', 'start of day', '+3 days'), 24, 0, 1);
+INSERT INTO MSP_WEB_ASSIGNMENTS (WASSN_ID, WRES_ID, WPROJ_ID, TASK_UID, TASK_NAME, ASSN_START_DATE, ASSN_FINISH_DATE, ASSN_REM_WORK, ASSN_PCT_WORK_COMPLETE, WASSN_DELETED_IN_PROJ)
+	VALUES (1004, 1, 11, 2, 'Meetings', datetime('now', 'start of day', '-2 days'), datetime('now', 'start of day', '+2 days'), 8, 50, 0);
+INSERT INTO MSP_WEB_WORK (WASSN_ID, WWORK_START, WWORK_VALUE) VALUES (1000, datetime('now', 'start of day', '-5 days'), 8);
