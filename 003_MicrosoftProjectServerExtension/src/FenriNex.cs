@@ -57,7 +57,7 @@ namespace Microsoft.ProjectServer.Extension
     //------------------------------------------------------------------
     {
       s_res = null;
-      System.Reflection.Assembly exe = System.Reflection.Assembly.GetCallingAssembly();
+      System.Reflection.Assembly exe = typeof(FenriNex).Assembly;
       string[] rsrcs = exe.GetManifestResourceNames();
       s_res = new System.Resources.ResourceManager(rsrcs[0].Replace(".resources", ""), exe);
     }
@@ -156,6 +156,7 @@ namespace Microsoft.ProjectServer.Extension
               columns[rd.GetOrdinal("WRES_ID")]             = "WresID";
               columns[rd.GetOrdinal("PROJ_ID")]             = "ProjectID";
               columns[rd.GetOrdinal("TASK_UID")]            = "TaskUID";
+              columns[rd.GetOrdinal("ASSN_PCT_WORK_COMPLETE")] = "PctComp";
             }
             SortedList row = new SortedList(columns.Count);
             foreach (int nCol in columns.Keys)
