@@ -95,7 +95,7 @@ namespace Microsoft.ProjectServer.Extension
         DateTime today = System.DateTime.Today;
         DateTime dtCloseDate = new System.DateTime();
         if (bCurrentOnly)
-          dtCloseDate = today.AddDays(Convert.ToInt32(db.ExecuteScalarQuery("select wadmin_lookahead from msp_web_admin")) + .9999999999);
+          dtCloseDate = today.AddDays(Convert.ToInt32(db.ExecuteScalarQuery("select wadmin_lookahead from msp_web_admin")) + .9999999);
 
         System.Data.SqlClient.SqlDataReader rd = null;
         string sql = "exec MSP_PDS_GetAvailableAssignments '" + nWresID + "', '', '', '', '', 0, 2, 3";
