@@ -54,7 +54,7 @@ namespace PDSExtenderReg
 			string sWorkDir = Assembly.GetExecutingAssembly().Location;
 			// Relative module paths given to regasm and File.Open resolve against the folder of
 			// this assembly.
-			Environment.CurrentDirectory = sWorkDir.Substring(0,sWorkDir.LastIndexOf('\\'));
+			Environment.CurrentDirectory = Path.GetDirectoryName(sWorkDir);
 
 		}
 
