@@ -24,7 +24,9 @@ namespace Tests
 
 		static InstallerTests()
 		{
-			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "registry-" + Guid.NewGuid().ToString("N")));
+			string registry = Path.Combine(s_bin, "registry");
+			if (Directory.Exists(registry)) Directory.Delete(registry, true);
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
 			Environment.SetEnvironmentVariable("PATH", s_bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 		}
 
