@@ -203,7 +203,10 @@ namespace ProjectServerDb
 					Flush();
 				}
 			}
-			catch (IOException) {}
+			catch (Exception x)
+			{
+				if (!(x is IOException)) Console.Error.WriteLine("ProjectServerDb: " + x.Message);
+			}
 			finally
 			{
 				Rollback();
@@ -452,7 +455,7 @@ namespace ProjectServerDb
 				Error(x.Number, x.Message);
 				Done(doneToken, 0x02, 0);
 			}
-			catch (SqliteException x)
+			catch (Exception x)
 			{
 				Error(50000, x.Message);
 				Done(doneToken, 0x02, 0);
