@@ -84,6 +84,12 @@ namespace Tests
 			Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT ASSN_ACT_WORK FROM MSP_WEB_ASSIGNMENTS WHERE WASSN_ID = 8")));
 			Assert.Equal(4.0, Convert.ToDouble(Scalar("SELECT ASSN_REM_WORK FROM MSP_WEB_ASSIGNMENTS WHERE WASSN_ID = 8")));
 			Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM MSP_WEB_WORK WHERE WASSN_ID = 8")));
+
+			// RemainingWork alone is recorded too
+			Call("<Request><talrerenTasksSet><Tasks><Task><ProjectID>100</ProjectID><TaskUID>1</TaskUID>"
+				+ "<RemainingWork>2</RemainingWork></Task></Tasks></talrerenTasksSet></Request>", "cat");
+			Assert.Equal(2.0, Convert.ToDouble(Scalar("SELECT ASSN_REM_WORK FROM MSP_WEB_ASSIGNMENTS WHERE WASSN_ID = 8")));
+			Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT ASSN_ACT_WORK FROM MSP_WEB_ASSIGNMENTS WHERE WASSN_ID = 8")));
 		}
 
 		[Fact]
@@ -110,8 +116,8 @@ namespace Tests
 		public void DebugEchoesTheRequestAndTheContext()
 		{
 			XmlDocument reply = Call("<Request><talrerenDebug/></Request>", "anyone");
-			Assert.Equal("talrerenDebug", reply.SelectSingleNode("/Reply/talrerenDebug/sXML/Request/*").Name);
-			Assert.Equal("anyone", reply.SelectSingleNode("//sPDSInfoEx/PDSInfoEx/UserName").InnerText);
+			Assert.Equal("<Request><talrerenDebug/></Request>", reply.SelectSingleNode("/Reply/talrerenDebug/sXML").InnerText);
+			Assert.Equal(Context("anyone", m_db.Connect), reply.SelectSingleNode("/Reply/talrerenDebug/sPDSInfoEx").InnerText);
 		}
 
 		[Fact]
@@ -122,10 +128,11 @@ namespace Tests
 			Assert.Equal("10001", reply.SelectSingleNode("/Reply/STATUS").InnerText);
 			Assert.Equal(Extender.REQUEST_NOT_HANDLED, handled);
 
-			string sReply = new FenriNex().XMLRequestEx("<Request>", Context("ann", m_db.Connect), ref handled);
-			Assert.Contains("<STATUS>10002</STATUS>", sReply);
+			reply.LoadXml(new FenriNex().XMLRequestEx("<Request>", Context("ann", m_db.Connect), ref handled));
+			Assert.Equal("10002", reply.SelectSingleNode("/Reply/STATUS").InnerText);
+			Assert.Contains("XML parse", reply.SelectSingleNode("/Reply/Error").InnerText);
 			Assert.Equal(Extender.REQUEST_NOT_HANDLED, handled);
-			sReply = new FenriNex().XMLRequestEx("<Other><talrerenDebug/></Other>", Context("ann", m_db.Connect), ref handled);
+			string sReply = new FenriNex().XMLRequestEx("<Other><talrerenDebug/></Other>", Context("ann", m_db.Connect), ref handled);
 			Assert.Contains("<STATUS>10002</STATUS>", sReply);
 
 			reply = Call("<Request><talrerenTasksGet/></Request>", "nobody");
@@ -164,6 +171,11 @@ namespace Tests
 		{
 			string[] parts = m_db.Connect.Split(';');
 			Database db = new Database(parts[3] + ";" + parts[2] + ";" + parts[1] + ";" + parts[0]);
+			Assert.Equal(10L, Convert.ToInt64(db.ExecuteScalarQuery("SELECT WADMIN_LOOKAHEAD FROM MSP_WEB_ADMIN")));
+			db.CloseConnection();
+
+			// a key with an empty value at the end
+			db = new Database(parts[0] + ";" + parts[2] + ";" + parts[3] + ";" + "Initial Catalog=");
 			Assert.Equal(10L, Convert.ToInt64(db.ExecuteScalarQuery("SELECT WADMIN_LOOKAHEAD FROM MSP_WEB_ADMIN")));
 			db.CloseConnection();
 		}

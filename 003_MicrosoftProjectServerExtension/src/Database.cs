@@ -351,9 +351,8 @@ namespace Microsoft.ProjectServer.Extension
 				return "";
 
 			start += 1;
-			// The search starts one past the value start, so a value's first character is never
-			// treated as the terminating semicolon.
-			int end  = Text.IndexOf(';',start+1);
+			// An empty value ends at once: "Password=;..." and a trailing "Password=" give "".
+			int end  = Text.IndexOf(';',start);
 
 			if(end == -1)
 				Param += Text.Substring(start);

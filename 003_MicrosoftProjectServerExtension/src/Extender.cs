@@ -438,8 +438,8 @@ namespace Microsoft.ProjectServer.Extension
 		}
 
 		/// <summary>
-		/// Each call replaces the writer, so only one reply can be built at a time; command must be
-		/// set first or WriteStartElement fails.
+		/// Each call replaces the writer, so only one reply can be built at a time; before a command
+		/// name is known (an invalid request) the reply has no command element.
 		/// </summary>
 		public void ReplyStart(int Status)
 		{
@@ -450,7 +450,8 @@ namespace Microsoft.ProjectServer.Extension
 			xmlWriter.WriteStartElement("Reply");
 			xmlWriter.WriteElementString("HRESULT","0");
 			xmlWriter.WriteElementString("STATUS",Status.ToString());
-			xmlWriter.WriteStartElement(command);
+			if(command != null)
+				xmlWriter.WriteStartElement(command);
 		}
 
 		public void ReplyStart()
@@ -460,8 +461,9 @@ namespace Microsoft.ProjectServer.Extension
 
 		public string ReplyEnd()
 		{
-			// Closes the command element, then Reply.
-			xmlWriter.WriteEndElement();
+			// Closes the command element, if any, then Reply.
+			if(command != null)
+				xmlWriter.WriteEndElement();
 			xmlWriter.WriteEndElement();
 			xmlWriter.Close();
 			writer.Close();

@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.Resources;
+using System.Security;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml;
@@ -226,10 +227,10 @@ namespace Microsoft.ProjectServer.Extension
 
           catch (TalrerenError x)
           {
-            ReplyText("<TaskError><ProjectID>" + sProjectID + "</ProjectID>" +
-                      "<TaskUID>" + sTaskUID + "</TaskUID>"  +
+            ReplyText("<TaskError><ProjectID>" + SecurityElement.Escape(sProjectID) + "</ProjectID>" +
+                      "<TaskUID>" + SecurityElement.Escape(sTaskUID) + "</TaskUID>"  +
                       "<Code>" + x.nErrCode + "</Code>" +
-                      "<Message>" + x.Message + "</Message></TaskError>");
+                      "<Message>" + SecurityElement.Escape(x.Message) + "</Message></TaskError>");
           }
         }
         ReplyText("</TaskErrors>");
@@ -259,7 +260,7 @@ namespace Microsoft.ProjectServer.Extension
           { TalrerenError.Throw(23, "Incorrect RemainingWork parameter - " + sNewRemWork); }
         }
         XmlNodeList actWorks = task.SelectNodes("ActualWork");
-        if (actWorks.Count == 0) return;
+        if (actWorks.Count == 0 && sNewRemWork == "") return;
 
         db.ParameterClear();
         db.Parameter("@wres_id", SqlDbType.Int, nWresID);
@@ -353,8 +354,8 @@ namespace Microsoft.ProjectServer.Extension
     //--------------------------------------------------------------------------------
     {
       ReplyStart();
-      ReplyText("<sXML>" + sXML + "</sXML>");
-      ReplyText("<sPDSInfoEx>" + sPDSInfoEx + "</sPDSInfoEx>");
+      ReplyProperty("sXML", sXML);
+      ReplyProperty("sPDSInfoEx", sPDSInfoEx);
       return ReplyEnd();
     }
     //--------------------------------------------------------------------------------
