@@ -28,11 +28,10 @@ namespace BAUtil
 			// Any write failure is swallowed so logging never breaks the caller.
 			try
 			{
-				// Opens in append mode and closes each call, so every message is a separate file
-				// write.
-				StreamWriter logFile = new StreamWriter(LOG_FILE, true, s_enc);
-				logFile.Write(Util.DtToStr(DateTime.Now) + " " + sMsg + "\r\n");
-				logFile.Close();
+				// Opens in append mode and closes each call, also when the write fails, so every
+				// message is a separate file write.
+				using (StreamWriter logFile = new StreamWriter(LOG_FILE, true, s_enc))
+					logFile.Write(Util.DtToStr(DateTime.Now) + " " + sMsg + "\r\n");
 			}
 			catch ( Exception ) {}
 		}

@@ -62,7 +62,7 @@ namespace BAUtil
 			}
 			else if (nItem>=0 && nItem<colItems.Count)
 				colItems[nItem].Selected = true;
-			else
+			else if (bStrict)
 				throw new ArgumentException("Item index "+nItem+" is out of range for the item collection");
 		}
 		
