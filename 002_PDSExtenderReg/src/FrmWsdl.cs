@@ -173,9 +173,10 @@ namespace PDSExtenderReg
 				int nPort = 80;
 				try 
 				{
-					// A blank field keeps port 80. Text that is not a number or does not fit an
-					// int ends in "Incorrect port".
+					// A blank field keeps port 80. Text that is not a number or not a port from 1
+					// to 65535 ends in "Incorrect port".
 					if (edPort.Text.Trim() != "") nPort = Convert.ToInt32(edPort.Text);
+					if (nPort < 1 || nPort > 65535) throw new Exception();
 				} 
 				catch 
 				{

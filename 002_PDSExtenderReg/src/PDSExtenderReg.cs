@@ -138,37 +138,44 @@ namespace PDSExtenderReg
 			if (key == null) 
 				error("Couldn`t open registry key HKLM\\"+sRegKey);
 
-			// ищем в реестре имя класса
-			// при этом попутно ищем номер свободного параметра
-			string[] aNvs = key.GetValueNames(); 
-			// New values take the highest numeric suffix plus one. With PDSExtensionEx1 and
-			// PDSExtensionEx3 holding other classes, the new value is PDSExtensionEx4. With none,
-			// it is PDSExtensionEx1. Every value name starting with the prefix must end in a
-			// number.
-			int nParameterIndex = -1;
-			string sParameterName = "PDSExtensionEx";
-			bool bFound = false;
-			foreach (string sNv in aNvs)
-				if (sNv.StartsWith(sParameterName)) 
-				{
-					if (Convert.ToString(key.GetValue(sNv)) == m_sClassName) 
-					{
-						// если найден параметр
-						// когда выполняется обновление, ничего делать не надо
-						// если уадляется, параметр удаляется
-						bFound = true;
-						// Stops at the first value holding this class. On install that means
-						// nothing is written.
-						if (!bInstall) key.DeleteValue(sNv); 
-						break;
-					}
-					else nParameterIndex = Math.Max(nParameterIndex,Convert.ToInt32(sNv.Substring(sParameterName.Length)));
-				}
-
-			// ели параметер нужно создать
-			if (!bFound) 
+			try
 			{
-				if (bInstall) key.SetValue(sParameterName+(nParameterIndex==-1?"1":Convert.ToString(nParameterIndex+1)),m_sClassName);
+				// ищем в реестре имя класса
+				// при этом попутно ищем номер свободного параметра
+				string[] aNvs = key.GetValueNames(); 
+				// New values take the highest numeric suffix plus one. With PDSExtensionEx1 and
+				// PDSExtensionEx3 holding other classes, the new value is PDSExtensionEx4. With none,
+				// it is PDSExtensionEx1. Every value name starting with the prefix must end in a
+				// number.
+				int nParameterIndex = -1;
+				string sParameterName = "PDSExtensionEx";
+				bool bFound = false;
+				foreach (string sNv in aNvs)
+					if (sNv.StartsWith(sParameterName)) 
+					{
+						if (Convert.ToString(key.GetValue(sNv)) == m_sClassName) 
+						{
+							// если найден параметр
+							// когда выполняется обновление, ничего делать не надо
+							// если уадляется, параметр удаляется
+							bFound = true;
+							// Stops at the first value holding this class. On install that means
+							// nothing is written.
+							if (!bInstall) key.DeleteValue(sNv); 
+							break;
+						}
+						else nParameterIndex = Math.Max(nParameterIndex,Convert.ToInt32(sNv.Substring(sParameterName.Length)));
+					}
+
+				// ели параметер нужно создать
+				if (!bFound) 
+				{
+					if (bInstall) key.SetValue(sParameterName+(nParameterIndex==-1?"1":Convert.ToString(nParameterIndex+1)),m_sClassName);
+				}
+			}
+			finally
+			{
+				key.Close();
 			}
 		}
 
