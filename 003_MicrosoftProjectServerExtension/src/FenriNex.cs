@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.Resources;
-using System.Security;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml;
@@ -227,10 +226,12 @@ namespace Microsoft.ProjectServer.Extension
 
           catch (TalrerenError x)
           {
-            ReplyText("<TaskError><ProjectID>" + SecurityElement.Escape(sProjectID) + "</ProjectID>" +
-                      "<TaskUID>" + SecurityElement.Escape(sTaskUID) + "</TaskUID>"  +
-                      "<Code>" + x.nErrCode + "</Code>" +
-                      "<Message>" + SecurityElement.Escape(x.Message) + "</Message></TaskError>");
+            ReplyText("<TaskError>");
+            ReplyProperty("ProjectID", sProjectID);
+            ReplyProperty("TaskUID", sTaskUID);
+            ReplyProperty("Code", System.Convert.ToString(x.nErrCode));
+            ReplyProperty("Message", x.Message);
+            ReplyText("</TaskError>");
           }
         }
         ReplyText("</TaskErrors>");
