@@ -30,7 +30,7 @@ namespace BAUtil
 
 		/// <summary> Exception with custom message and without inner exception </summary>
 		public BAError(string sErr)
-			:this(sErr, (Exception)null, false)
+			:this(sErr, null, false)
 		{
 		}
 
