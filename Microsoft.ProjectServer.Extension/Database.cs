@@ -366,7 +366,7 @@ namespace Microsoft.ProjectServer.Extension
 		{
 			// An empty password switches to Windows authentication and the user id is then ignored
 			// by SQL Server.
-			string Pass = ((Password.Length) == 0) ? "Integrated Security=SSPI" : "password="+Password;
+			string Pass = (Password.Length == 0) ? "Integrated Security=SSPI" : "password="+Password;
 
 			return "SERVER="+Server+";"+"INITIAL CATALOG="+Catalog+";"+"user id="+User+";"+Pass;
 		}

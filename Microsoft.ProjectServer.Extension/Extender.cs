@@ -346,19 +346,19 @@ namespace Microsoft.ProjectServer.Extension
 
 			Handled = REQUEST_HANDLED;
 
-			XmlDocument requestDocIS = new XmlDocument();
-			requestDocIS.XmlResolver = null;
-			requestDocIS.PreserveWhitespace = true;
+			XmlDocument pdsInfoDoc = new XmlDocument();
+			pdsInfoDoc.XmlResolver = null;
+			pdsInfoDoc.PreserveWhitespace = true;
 			// The context document is not protected by a try block, so malformed context XML
 			// throws instead of returning an error.
-			requestDocIS.LoadXml(XmlPDSInfoEx);
+			pdsInfoDoc.LoadXml(XmlPDSInfoEx);
 
-			XmlElement config = requestDocIS.DocumentElement;
+			XmlElement config = pdsInfoDoc.DocumentElement;
 
 			foreach(XmlNode Child in config.ChildNodes)
 			{
-				string Name  = Child.Name.ToString();
-				string Value = Child.InnerText.ToString();
+				string Name  = Child.Name;
+				string Value = Child.InnerText;
 
 				switch(Name)
 				{

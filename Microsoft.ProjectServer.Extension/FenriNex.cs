@@ -56,10 +56,9 @@ namespace Microsoft.ProjectServer.Extension
     static FenriNex()
     //------------------------------------------------------------------
     {
-      s_res = null;
-      System.Reflection.Assembly exe = typeof(FenriNex).Assembly;
-      string[] rsrcs = exe.GetManifestResourceNames();
-      s_res = new System.Resources.ResourceManager(rsrcs[0].Replace(".resources", ""), exe);
+      System.Reflection.Assembly assembly = typeof(FenriNex).Assembly;
+      string[] rsrcs = assembly.GetManifestResourceNames();
+      s_res = new System.Resources.ResourceManager(rsrcs[0].Replace(".resources", ""), assembly);
     }
 
     //----------------------------------------------------------------------------
