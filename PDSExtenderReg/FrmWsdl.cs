@@ -187,11 +187,11 @@ namespace PDSExtenderReg
 				try 
 				{
 					XmlNamespaceManager nsmgr = new XmlNamespaceManager(docWsdl.NameTable);
-					nsmgr.AddNamespace("emp", "http://schemas.xmlsoap.org/wsdl/");
+					nsmgr.AddNamespace("wsdl", "http://schemas.xmlsoap.org/wsdl/");
 					nsmgr.AddNamespace("soap", "http://schemas.xmlsoap.org/wsdl/soap/");
 					// If the address element or its location attribute is missing, the error is
 					// caught below and reported with the wrapped message.
-					XmlNode node = docWsdl.SelectSingleNode("emp:definitions/emp:service/emp:port/soap:address", nsmgr);
+					XmlNode node = docWsdl.SelectSingleNode("wsdl:definitions/wsdl:service/wsdl:port/soap:address", nsmgr);
 					XmlAttribute attrLocation = node.Attributes["location"];
 					string sUrl = attrLocation.Value;
 					Regex re = new Regex(@"^(?<proto>\w+://)(?<host>[^/:]+)(:\d+)?(?<tail>.*/pds.wsdl)$",RegexOptions.Compiled | RegexOptions.IgnoreCase);

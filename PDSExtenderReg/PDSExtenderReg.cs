@@ -51,10 +51,9 @@ namespace PDSExtenderReg
 
 			// назначаем рабочей директорией путь к выполняемому файлу
 			// на этом основании расчитываем все относительные пути (на dll)
-			string sWorkDir = Assembly.GetExecutingAssembly().Location;
 			// Relative module paths given to regasm and File.Open resolve against the folder of
 			// this assembly.
-			Environment.CurrentDirectory = Path.GetDirectoryName(sWorkDir);
+			Environment.CurrentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
 		}
 
@@ -237,8 +236,8 @@ namespace PDSExtenderReg
 			// проверяем на непустоту
 			if (!Context.Parameters.ContainsKey(PAR_MODULE) || !Context.Parameters.ContainsKey(PAR_CLASS_NAME))
 				error("Missed mandatory installer parameters - module or className");
-			m_sModule = Convert.ToString(Context.Parameters[PAR_MODULE]);
-			m_sClassName = Convert.ToString(Context.Parameters[PAR_CLASS_NAME]);
+			m_sModule = Context.Parameters[PAR_MODULE];
+			m_sClassName = Context.Parameters[PAR_CLASS_NAME];
 		}
 
 		
